@@ -298,7 +298,7 @@ internal sealed class FuncspanConfigLoader
         return ConvertYamlToJson(content);
     }
 
-    private static bool TryParseJson(string content)
+    internal static bool TryParseJson(string content)
     {
         // The parsed document is disposed at once; only validity is needed.
         try { JsonDocument.Parse(content).Dispose(); return true; }

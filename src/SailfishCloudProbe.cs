@@ -51,7 +51,7 @@ internal static class SailfishCloudProbe
                     // Refinement happens even before initialization; the update is only sent when
                     // the agent is already initialized, otherwise the refined value is left for
                     // later use.
-                    config.RefineInfrastructure(provider, isFromLocalService: false);
+                    config.RefineInfrastructure(provider, isLocal: false);
                     if (SailfishVeritas.IsInitialized)
                     {
                         // Only infrastructure fields are overridden; the rest of the mutation

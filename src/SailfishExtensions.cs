@@ -69,7 +69,9 @@ public static class SailfishExtensions
         // both adds two providers and sends each message twice.
         services.AddSingleton<ILoggerProvider>(new SailfishLoggerProvider(config));
         services.AddTransient<SailfishDelegatingHandler>();
-        services.AddHttpClient("SailfishTracked").AddHttpMessageHandler<SailfishDelegatingHandler>();
+        // The handler is the client's primary handler: it builds its own inner HttpClientHandler,
+        // which a handler added with AddHttpMessageHandler may not have.
+        services.AddHttpClient("SailfishTracked").ConfigurePrimaryHttpMessageHandler<SailfishDelegatingHandler>();
 
         return services;
     }

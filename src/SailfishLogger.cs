@@ -65,48 +65,14 @@ internal sealed class SailfishLogger : ILogger
 
             var level = MapLogLevel(logLevel);
 
-            string? sourceFile = null;
-            int? sourceLine = default;
-            try
-            {
-                // The first frame whose file path contains neither "EldaZo" nor
-                // "Microsoft.Extensions.Logging" is taken as the caller; without PDBs both source
-                // values stay null.
-                var st = new System.Diagnostics.StackTrace(true);
-                for (int i = 0; i < st.FrameCount; i++)
-                {
-                    var frame = st.GetFrame(i);
-                    var file = frame?.GetFileName();
-                    if (file != null &&
-                        !file.Contains("EldaZo") &&
-                        !file.Contains("Microsoft.Extensions.Logging"))
-                    {
-                        sourceFile = file;
-                        sourceLine = frame?.GetFileLineNumber();
-                        break;
-                    }
-                }
-            }
-            catch { }
-
             // The full exception text, stack included, is appended after a newline under the
             // category prefix.
             var contents = exception != null
                 ? $"[{_categoryName}] {message}\n{exception}"
                 : $"[{_categoryName}] {message}";
 
-            var variables = new Dictionary<string, object?>
-            {
-                ["sessionId"] = SailfishContext.GetSessionId(),
-                ["level"]     = level,
-                ["contents"]  = contents,
-                ["reentrancyGuardPreactive"] = false,
-                ["library"]   = "C#",
-                ["version"]   = SailfishConfig.Version,
-                ["parentSpanId"] = SailfishContext.GetParentSpanId(),
-                ["sourceFile"]   = sourceFile,
-                ["sourceLine"]   = sourceLine
-            };
+            var variables = LineVariables(contents);
+            variables["level"] = level;
 
             SailfishTransmitter.Enqueue("CollectLogs",
                 "mutation CollectLogs(\n  $apiKey: String!,\n  $serviceUuid: String!,\n  $sessionId: String!,\n  $level: String!,\n  $contents: String!,\n  $reentrancyGuardPreactive: Boolean!,\n  $library: String!,\n  $timestampMs: String!,\n  $version: String!,\n  $parentSpanId: String,\n  $sourceFile: String,\n  $sourceLine: Int\n) {\n  collectLogs(\n    apiKey: $apiKey,\n    serviceUuid: $serviceUuid,\n    sessionId: $sessionId,\n    level: $level,\n    contents: $contents,\n    reentrancyGuardPreactive: $reentrancyGuardPreactive,\n    library: $library,\n    timestampMs: $timestampMs,\n    version: $version,\n    parentSpanId: $parentSpanId,\n    sourceFile: $sourceFile,\n    sourceLine: $sourceLine\n  )\n}",
@@ -116,6 +82,50 @@ internal sealed class SailfishLogger : ILogger
         {
             if (ctx != null) ctx.LoggingGuard = false;
         }
+    }
+
+    /// <summary>
+    /// The variables that CollectLogs and CollectPrintStatements share (they differ only by level),
+    /// with the source file and line of the application code that called into the library.
+    /// </summary>
+    internal static Dictionary<string, object?> LineVariables(string contents)
+    {
+        string? sourceFile = null;
+        int? sourceLine = default;
+        try
+        {
+            // The first frame outside this library whose file path contains neither "EldaZo" nor
+            // "Microsoft.Extensions.Logging" is taken as the caller; without PDBs both source
+            // values stay null.
+            var st = new System.Diagnostics.StackTrace(true);
+            for (int i = 0; i < st.FrameCount; i++)
+            {
+                var frame = st.GetFrame(i);
+                var file = frame?.GetFileName();
+                if (file != null &&
+                    frame!.GetMethod()?.DeclaringType?.Assembly != typeof(SailfishLogger).Assembly &&
+                    !file.Contains("EldaZo") &&
+                    !file.Contains("Microsoft.Extensions.Logging"))
+                {
+                    sourceFile = file;
+                    sourceLine = frame?.GetFileLineNumber();
+                    break;
+                }
+            }
+        }
+        catch { }
+
+        return new Dictionary<string, object?>
+        {
+            ["sessionId"] = SailfishContext.GetSessionId(),
+            ["contents"]  = contents,
+            ["reentrancyGuardPreactive"] = false,
+            ["library"]   = "C#",
+            ["version"]   = SailfishConfig.Version,
+            ["parentSpanId"] = SailfishContext.GetParentSpanId(),
+            ["sourceFile"]   = sourceFile,
+            ["sourceLine"]   = sourceLine
+        };
     }
 
     /// <summary>
