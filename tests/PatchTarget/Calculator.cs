@@ -1,0 +1,14 @@
+using System.Runtime.CompilerServices;
+
+namespace PatchTarget;
+
+/// <summary>
+/// Lives in its own assembly because the Harmony instrumenter skips assemblies named "EldaZo*",
+/// the test assembly among them.
+/// </summary>
+public class Calculator
+{
+    // Not inlined, so every call goes through the patched method.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public int Add(int a, int b) => a + b;
+}
