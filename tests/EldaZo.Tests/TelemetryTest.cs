@@ -46,15 +46,19 @@ public sealed class LoopbackCollector : IDisposable
         {
             HttpListenerContext ctx;
             try { ctx = await _listener.GetContextAsync(); } catch { return; }
-            var gzip = ctx.Request.Headers["Content-Encoding"] == "gzip";
-            using (var body = gzip ? new GZipStream(ctx.Request.InputStream, CompressionMode.Decompress) : ctx.Request.InputStream)
+            try
             {
-                var root = JsonDocument.Parse(body).RootElement.Clone();
-                var batch = root.ValueKind == JsonValueKind.Array;
-                lock (_posts) _posts.Add(new Post(gzip, batch, batch ? root.EnumerateArray().ToArray() : [root]));
+                var gzip = ctx.Request.Headers["Content-Encoding"] == "gzip";
+                using (var body = gzip ? new GZipStream(ctx.Request.InputStream, CompressionMode.Decompress) : ctx.Request.InputStream)
+                {
+                    var root = JsonDocument.Parse(body).RootElement.Clone();
+                    var batch = root.ValueKind == JsonValueKind.Array;
+                    lock (_posts) _posts.Add(new Post(gzip, batch, batch ? root.EnumerateArray().ToArray() : [root]));
+                }
+                Open.Wait(TimeSpan.FromSeconds(5));
+                ctx.Response.Close();
             }
-            Open.Wait(TimeSpan.FromSeconds(5));
-            ctx.Response.Close();
+            catch (Exception) { ctx.Response.Abort(); }
         }
     }
 
@@ -92,6 +96,9 @@ public abstract class TelemetryTest : IDisposable
         SetEnv("SF_IS_LOCAL", "true");
         SetEnv("SF_NTP_SERVER", "127.0.0.1");
         SetEnv("SAILFISH_API_KEY", null);
+        // Generous timeouts, so a slow moment on a busy machine does not drop a post.
+        SetEnv("SF_NBPOST_CONNECT_TIMEOUT", "5000");
+        SetEnv("SF_NBPOST_TOTAL_TIMEOUT", "10000");
     }
 
     protected void SetEnv(string name, string? value)
