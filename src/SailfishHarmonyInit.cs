@@ -148,7 +148,9 @@ internal sealed class SailfishHarmonyInstrumenter
         if (method.DeclaringType == typeof(object)) return;
 
         var prefix = new HarmonyMethod(typeof(SailfishHarmonyInstrumenter), nameof(Prefix));
-        var postfix = new HarmonyMethod(typeof(SailfishHarmonyInstrumenter), nameof(Postfix));
+        // Harmony refuses __result on a void method, so those get a postfix without it.
+        var postfix = new HarmonyMethod(typeof(SailfishHarmonyInstrumenter),
+            method.ReturnType == typeof(void) ? nameof(VoidPostfix) : nameof(Postfix));
 
         _harmony.Patch(method, prefix, postfix);
         _patchedMethods.Add(method);
@@ -278,6 +280,10 @@ internal sealed class SailfishHarmonyInstrumenter
         catch { span.Dispose(); }
         finally { _inHook = false; }
     }
+
+    [HarmonyPostfix]
+    private static void VoidPostfix(MethodBase __originalMethod, object? __state) =>
+        Postfix(__originalMethod, null, __state);
 }
 
 /// <summary>Attribute to exclude a method from Harmony auto-instrumentation.</summary>

@@ -30,7 +30,10 @@ public class SpanTests : TelemetryTest
     private Dictionary<string, JsonElement> SpansAfterShutdown()
     {
         SailfishVeritas.Shutdown();
-        return Collector.Sent("CollectFunctionSpans").ToDictionary(v => v.GetProperty("functionName").GetString()!);
+        // Auto-capture also spans xunit's own methods, which run beside the test; those are left out.
+        return Collector.Sent("CollectFunctionSpans")
+            .Where(v => !v.GetProperty("functionName").GetString()!.StartsWith("Xunit."))
+            .ToDictionary(v => v.GetProperty("functionName").GetString()!);
     }
 
     private static IShop ResolveShop() => new ServiceCollection().AddSailfishAutoInstrumentation<IShop, Shop>()
@@ -82,10 +85,14 @@ public class SpanTests : TelemetryTest
     public void Harmony_patched_methods_post_spans_until_shutdown()
     {
         SetEnv("SF_FUNCSPAN_AUTOCAPTURE_ALL_CHILD_FUNCTIONS", "true");
+        SetEnv("SF_FUNCSPAN_CAPTURE_RETURN_VALUE", "true");
         var calculator = new PatchTarget.Calculator();
         Setup();
         Assert.Equal(5, calculator.Add(2, 3));
-        Collector.WaitFor("CollectFunctionSpans", v => v.GetProperty("functionName").GetString() == "PatchTarget.Calculator.Add");
+        calculator.Touch("x");
+        var add = Collector.WaitFor("CollectFunctionSpans", v => v.GetProperty("functionName").GetString() == "PatchTarget.Calculator.Add");
+        Assert.Equal("5", add.GetProperty("returnValue").GetString());
+        Collector.WaitFor("CollectFunctionSpans", v => v.GetProperty("functionName").GetString() == "PatchTarget.Calculator.Touch");
         SailfishVeritas.Shutdown();
 
         // Set up again without auto-capture; an override asking for children would still reach a

@@ -11,4 +11,7 @@ public class Calculator
     // Not inlined, so every call goes through the patched method.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public int Add(int a, int b) => a + b;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Touch(string label) { }
 }
