@@ -59,6 +59,9 @@ internal sealed class SailfishHarmonyInstrumenter
         _instance._active = true;
 
         AppDomain.CurrentDomain.AssemblyLoad += OnAssemblyLoad;
+        // Reading types in the first pass can load assemblies that were not in its snapshot; this
+        // pass patches those, and the set passes over what is already patched.
+        _instance.PatchLoadedAssemblies();
 
         if (config.Debug)
             Console.Error.WriteLine($"[eldazo] Harmony auto-instrumentation activated. Patched {_instance._patchedMethods.Count} methods.");
@@ -72,7 +75,7 @@ internal sealed class SailfishHarmonyInstrumenter
         inst._active = false;
         AppDomain.CurrentDomain.AssemblyLoad -= OnAssemblyLoad;
         inst._harmony.UnpatchAll("com.belbenor.eldazo.autoinstrument");
-        inst._patchedMethods.Clear();
+        lock (inst._patchedMethods) inst._patchedMethods.Clear();
         _instance = null;
     }
 
@@ -117,7 +120,9 @@ internal sealed class SailfishHarmonyInstrumenter
 
     private void PatchType(Type type)
     {
-        if (type.IsInterface || type.IsAbstract) return;
+        // Static classes are abstract in metadata, and abstract classes may hold concrete methods,
+        // so only interfaces are passed over here and abstract methods in PatchMethod.
+        if (type.IsInterface) return;
         if (type.GetCustomAttribute<CompilerGeneratedAttribute>() != null) return;
         if (type.GetCustomAttribute<SailfishIgnoreAttribute>() != null) return;
         // Names holding '<' are compiler-made closure or state-machine types.
@@ -130,7 +135,9 @@ internal sealed class SailfishHarmonyInstrumenter
 
         foreach (var method in methods)
         {
-            try { PatchMethod(method); } catch { }
+            // Assemblies can load on several threads at once, so the set is checked and filled
+            // under its lock.
+            try { lock (_patchedMethods) PatchMethod(method); } catch { }
         }
     }
 
@@ -142,6 +149,7 @@ internal sealed class SailfishHarmonyInstrumenter
         if (method.GetCustomAttribute<SailfishIgnoreAttribute>() != null) return;
         if (method.GetCustomAttribute<CompilerGeneratedAttribute>() != null) return;
         if (method.IsSpecialName) return; // property getters/setters, events
+        if (method.IsAbstract) return; // no body to patch
         if (method.Name == ".ctor" || method.Name == ".cctor") return;
         // Open generic method definitions are skipped, so generic methods are never instrumented.
         if (method.IsGenericMethodDefinition) return;
@@ -152,7 +160,9 @@ internal sealed class SailfishHarmonyInstrumenter
         var postfix = new HarmonyMethod(typeof(SailfishHarmonyInstrumenter),
             method.ReturnType == typeof(void) ? nameof(VoidPostfix) : nameof(Postfix));
 
-        _harmony.Patch(method, prefix, postfix);
+        // Postfixes do not run when the method throws; the finalizer ends the span then.
+        _harmony.Patch(method, prefix, postfix,
+            finalizer: new HarmonyMethod(typeof(SailfishHarmonyInstrumenter), nameof(Finalizer)));
         _patchedMethods.Add(method);
     }
 
@@ -284,6 +294,12 @@ internal sealed class SailfishHarmonyInstrumenter
     [HarmonyPostfix]
     private static void VoidPostfix(MethodBase __originalMethod, object? __state) =>
         Postfix(__originalMethod, null, __state);
+
+    [HarmonyFinalizer]
+    private static void Finalizer(Exception? __exception, object? __state)
+    {
+        if (__exception != null && __state is SailfishSpan span) span.Dispose();
+    }
 }
 
 /// <summary>Attribute to exclude a method from Harmony auto-instrumentation.</summary>

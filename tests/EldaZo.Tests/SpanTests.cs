@@ -87,12 +87,17 @@ public class SpanTests : TelemetryTest
         SetEnv("SF_FUNCSPAN_AUTOCAPTURE_ALL_CHILD_FUNCTIONS", "true");
         SetEnv("SF_FUNCSPAN_CAPTURE_RETURN_VALUE", "true");
         var calculator = new PatchTarget.Calculator();
+        JsonElement SpanOf(string name) => Collector.WaitFor("CollectFunctionSpans", v => v.GetProperty("functionName").GetString() == "PatchTarget." + name);
         Setup();
         Assert.Equal(5, calculator.Add(2, 3));
         calculator.Touch("x");
-        var add = Collector.WaitFor("CollectFunctionSpans", v => v.GetProperty("functionName").GetString() == "PatchTarget.Calculator.Add");
-        Assert.Equal("5", add.GetProperty("returnValue").GetString());
-        Collector.WaitFor("CollectFunctionSpans", v => v.GetProperty("functionName").GetString() == "PatchTarget.Calculator.Touch");
+        Assert.Throws<ArgumentOutOfRangeException>(calculator.Fail);
+        Assert.Equal("5", SpanOf("Calculator.Add").GetProperty("returnValue").GetString());
+        SpanOf("Calculator.Touch");
+        // A method that throws, static or not, still ends its span and gives the parent span back.
+        SpanOf("Units.Check");
+        SpanOf("Calculator.Fail");
+        Assert.Null(SailfishContext.GetParentSpanId());
         SailfishVeritas.Shutdown();
 
         // Set up again without auto-capture; an override asking for children would still reach a

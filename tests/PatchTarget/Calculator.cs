@@ -14,4 +14,13 @@ public class Calculator
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Touch(string label) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Fail() => Units.Check(-1);
+}
+
+public static class Units
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static int Check(int value) => value >= 0 ? value : throw new System.ArgumentOutOfRangeException(nameof(value));
 }
