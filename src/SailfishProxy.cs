@@ -43,8 +43,9 @@ public class SailfishProxy<TInterface> : DispatchProxy where TInterface : class
         if (targetMethod == null) return null!;
 
         // Check for [SailfishIgnore]
+        // DoNotWrapExceptions lets the target's own exception reach the caller, as on the traced path.
         if (targetMethod.IsDefined(typeof(SailfishIgnoreAttribute), inherit: true))
-            return targetMethod.Invoke(_target, args)!;
+            return targetMethod.Invoke(_target, BindingFlags.DoNotWrapExceptions, null, args, null)!;
 
         // With no declaring type this yields ".Name" because concatenating null gives an empty
         // string.
@@ -70,7 +71,7 @@ public class SailfishProxy<TInterface> : DispatchProxy where TInterface : class
         if (span.IsNoop)
         {
             span.Dispose();
-            return targetMethod.Invoke(_target, args)!;
+            return targetMethod.Invoke(_target, BindingFlags.DoNotWrapExceptions, null, args, null)!;
         }
 
         // Capture locals if configured

@@ -12,6 +12,7 @@ public interface IShop
     Task<int> CountAsync(string sku);
     [SailfishIgnore] string Secret();
     void Fail();
+    [SailfishIgnore] void FailUntraced();
 }
 
 public class Shop : IShop
@@ -21,6 +22,7 @@ public class Shop : IShop
     public async Task<int> CountAsync(string sku) { await Task.Delay(10); return sku.Length; }
     public string Secret() => "hidden";
     public void Fail() => throw new InvalidOperationException("out of stock");
+    public void FailUntraced() => Fail();
 }
 
 public class SpanTests : TelemetryTest
@@ -74,6 +76,11 @@ public class SpanTests : TelemetryTest
         Assert.Equal(5, await shop.CountAsync("sku-1"));
         Assert.Equal("hidden", shop.Secret());
         Assert.Equal("out of stock", Assert.Throws<InvalidOperationException>(shop.Fail).Message);
+        // Untraced calls throw the target's own exception too.
+        Assert.Throws<InvalidOperationException>(shop.FailUntraced);
+        SailfishContext.Current = new SailfishContext { ParsedOverride = OverrideHeader.Parse("1-1-1-1-1-1-0-0-0") };
+        Assert.Throws<InvalidOperationException>(shop.Fail);
+        SailfishContext.Current = null;
 
         var spans = SpansAfterShutdown();
         Assert.Equal("""{"sku":"sku-1","qty":2}""", spans["IShop.Find"].GetProperty("arguments").GetString());
