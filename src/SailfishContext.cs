@@ -12,10 +12,14 @@ public sealed class SailfishContext
 {
 	/// <summary>
 	/// AsyncLocal flows a reference, not a copy: tasks forked from this flow share the same context
-	/// object, so a property set in one is seen by the others. Only reassigning Current is private
-	/// to the flow that does it.
+	/// object, so a property set in one is seen by the others. Only reassigning Current, and the four
+	/// recursion guards, which are kept per flow below, are private to the flow that sets them.
 	/// </summary>
 	private static readonly AsyncLocal<SailfishContext?> _current = new();
+	private static readonly AsyncLocal<bool> _loggingGuard = new();
+	private static readonly AsyncLocal<bool> _printingGuard = new();
+	private static readonly AsyncLocal<bool> _exceptionGuard = new();
+	private static readonly AsyncLocal<bool> _networkGuard = new();
 
 	/// <summary>
 	/// Session ID shared by all requests in a recording session.
@@ -70,25 +74,25 @@ public sealed class SailfishContext
 	/// Thread-local guard to prevent recursion when logging captures from .NET ILogger
 	/// while already in the middle of logging (mutable for hot path performance).
 	/// </summary>
-	public bool LoggingGuard { get; set; }
+	public bool LoggingGuard { get => _loggingGuard.Value; set => _loggingGuard.Value = value; }
 
 	/// <summary>
 	/// Thread-local guard to prevent recursion when printing methods call Console.WriteLine
 	/// which triggers console capture while already in the middle of method tracing.
 	/// </summary>
-	public bool PrintingGuard { get; set; }
+	public bool PrintingGuard { get => _printingGuard.Value; set => _printingGuard.Value = value; }
 
 	/// <summary>
 	/// Thread-local guard to prevent recursion when Sailfish channel operations throw exceptions
 	/// that get captured by InstallErrorHandlers(), creating an infinite loop.
 	/// </summary>
-	public bool ExceptionGuard { get; set; }
+	public bool ExceptionGuard { get => _exceptionGuard.Value; set => _exceptionGuard.Value = value; }
 
 	/// <summary>
 	/// Thread-local guard to prevent recursion when HTTP calls (JWT, NTP, Sailfish endpoints)
 	/// are captured by SailfishDelegatingHandler, which would create an infinite loop.
 	/// </summary>
-	public bool NetworkGuard { get; set; }
+	public bool NetworkGuard { get => _networkGuard.Value; set => _networkGuard.Value = value; }
 
 	/// <summary>
 	/// Creates a new SailfishContext with the specified session ID.

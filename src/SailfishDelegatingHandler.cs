@@ -69,7 +69,8 @@ public sealed class SailfishDelegatingHandler : DelegatingHandler
 			var uri = request.RequestUri;
 			// Tracing headers go only to hosts the config does not skip, but the call is timed and
 			// recorded either way. A relative URI gets no headers at all.
-			if (uri != null && !_config.ShouldSkipDomain(uri.Host))
+			var addsTracingHeaders = uri != null && !_config.ShouldSkipDomain(uri.Host);
+			if (addsTracingHeaders)
 			{
 				// TryAddWithoutValidation leaves an existing value in place and adds another value
 				// alongside it, so a header the caller already set is not replaced.
@@ -215,8 +216,8 @@ public sealed class SailfishDelegatingHandler : DelegatingHandler
 			SendNetworkRequest(requestId, request, response, sw.ElapsedMilliseconds, requestBody, responseBody, requestHeaders, responseHeaders, null);
 
 			// If the request was rejected with 400 or 403,
-			// retry without the injected headers for a clean call
-			if ((int)response.StatusCode == 400 || (int)response.StatusCode == 403)
+			// retry without the injected headers for a clean call; without them there is nothing to retry
+			if (addsTracingHeaders && ((int)response.StatusCode == 400 || (int)response.StatusCode == 403))
 			{
 				// The retry reuses the same request message with only the three tracing headers
 				// taken off.
@@ -227,9 +228,11 @@ public sealed class SailfishDelegatingHandler : DelegatingHandler
 				var retrySw = Stopwatch.StartNew();
 				try
 				{
-					// The original response is replaced without being disposed. Its record has
+					// The original response is disposed once the retry has answered. Its record has
 					// already been queued above.
-					response = await base.SendAsync(request, cancellationToken);
+					var retryResponse = await base.SendAsync(request, cancellationToken);
+					response.Dispose();
+					response = retryResponse;
 				}
 				catch
 				{
@@ -300,7 +303,9 @@ public sealed class SailfishDelegatingHandler : DelegatingHandler
 			return true; // If no content type, assume it might be text
 
 		// Check for common text-based content types
-		return mediaType.StartsWith("text/", StringComparison.OrdinalIgnoreCase) ||
+		// An event stream never ends, so reading it to capture would hold the caller forever.
+		return (mediaType.StartsWith("text/", StringComparison.OrdinalIgnoreCase) &&
+				!mediaType.Equals("text/event-stream", StringComparison.OrdinalIgnoreCase)) ||
 			   mediaType.Equals("application/json", StringComparison.OrdinalIgnoreCase) ||
 			   mediaType.Equals("application/xml", StringComparison.OrdinalIgnoreCase) ||
 			   mediaType.Equals("application/x-www-form-urlencoded", StringComparison.OrdinalIgnoreCase) ||

@@ -62,12 +62,22 @@ public class MiddlewareTests : TelemetryTest
                 }
                 catch (HttpRequestException) { return "failed"; }
             });
+            app.MapGet("/both", (string url, IHttpClientFactory factory) => Task.WhenAll(
+                factory.CreateClient("SailfishTracked").GetStringAsync(url + "?n=1"),
+                factory.CreateClient("SailfishTracked").GetStringAsync(url + "?n=2")));
         }, b => b.SetDomainsToNotPropagateHeadersTo(["localhost"]));
         var (downstream, _) = await StartApp(app =>
         {
             string[] headers = [SailfishConfig.TracingHeader, SailfishConfig.ParentSessionHeader, SailfishConfig.FuncSpanOverrideHeader];
             app.MapGet("/echo", (HttpRequest r) => string.Join(";", headers.Select(h => $"{h}={r.Headers[h]}")));
             app.MapGet("/guarded", (HttpRequest r) => r.Headers.ContainsKey(headers[0]) ? Results.StatusCode(403) : Results.Text("clean"));
+            app.MapGet("/forbidden", () => Results.StatusCode(403));
+            app.MapGet("/events", async (HttpResponse r, CancellationToken aborted) =>
+            {
+                r.ContentType = "text/event-stream";
+                await r.WriteAsync("data: 1\n\n", aborted);
+                await Task.Delay(Timeout.Infinite, aborted);
+            });
         });
         var target = downstream.Urls.First();
         async Task<string> Call(string url) =>
@@ -76,6 +86,11 @@ public class MiddlewareTests : TelemetryTest
         Assert.Matches($"^200 X-Sf3-Rid=[0-9a-f-]{{36}};X-Sf4-Prid=rid-9;X-Sf3-FunctionSpanCaptureOverride={Override}$", await Call(target + "/echo"));
         Assert.Equal("200 X-Sf3-Rid=;X-Sf4-Prid=;X-Sf3-FunctionSpanCaptureOverride=", await Call(target.Replace("127.0.0.1", "localhost") + "/echo"));
         Assert.Equal("200 clean", await Call(target + "/guarded"));
+        Assert.Equal("403 ", await Call(target.Replace("127.0.0.1", "localhost") + "/forbidden"));
+        await client.SendAsync(Traced("/both?url=" + Uri.EscapeDataString(target + "/echo")));
+        // An event stream is handed on as it comes, not read to its end for capture.
+        using (var events = new HttpClient(new SailfishDelegatingHandler()))
+            (await events.GetAsync(target + "/events", HttpCompletionOption.ResponseHeadersRead).WaitAsync(TimeSpan.FromSeconds(5))).Dispose();
         Assert.Equal("failed", await Call($"http://127.0.0.1:{LoopbackCollector.FreePort()}/"));
         SailfishVeritas.Shutdown();
 
@@ -86,6 +101,11 @@ public class MiddlewareTests : TelemetryTest
         Assert.Contains("rid-9", echo.GetProperty("requestHeaders").GetString());
         Assert.StartsWith("X-Sf3-Rid=", echo.GetProperty("responseBody").GetString());
         Assert.Equal([403, 200], To(target + "/guarded").Select(d => d.GetProperty("responseCode").GetInt32()));
+        // No tracing headers went to the skipped host, so its 403 is not sent again.
+        Assert.Single(To(target.Replace("127.0.0.1", "localhost") + "/forbidden"));
+        // Calls made side by side under one request's context are each recorded.
+        Assert.Single(To(target + "/echo?n=1"));
+        Assert.Single(To(target + "/echo?n=2"));
         var failed = Assert.Single(calls, d => d.GetProperty("responseCode").GetInt32() == 0);
         Assert.False(failed.GetProperty("success").GetBoolean());
         Assert.NotEmpty(failed.GetProperty("error").GetString()!);
