@@ -109,9 +109,10 @@ public sealed class OverrideHeader
     public int RetLimitBytes => (int)(RetLimitMB * 1024 * 1024);
 
     /// <summary>
-    /// Parsing uses the current culture, so "0.5" may fail and default to 1.0 where the decimal
-    /// separator is a comma.
+    /// Parsing uses the invariant culture, so "0.5" reads the same where the decimal separator is
+    /// a comma.
     /// </summary>
     private static double ParseDouble(string s, double defaultValue)
-        => double.TryParse(s, out var v) ? v : defaultValue;
+        => double.TryParse(s, System.Globalization.NumberStyles.Float,
+            System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : defaultValue;
 }

@@ -412,10 +412,11 @@ public sealed class SailfishConfig
         int.TryParse(GetEnv(name), out var v) && v > 0 ? v : defaultValue;
     /// <summary>
     /// Unlike GetEnvInt there is no range check: negative values or values above 1.0 pass through
-    /// as given, and parsing follows the current culture's decimal separator.
+    /// as given, and parsing uses the invariant culture's decimal point.
     /// </summary>
     private static double GetEnvDouble(string name, double defaultValue) =>
-        double.TryParse(GetEnv(name), out var v) ? v : defaultValue;
+        double.TryParse(GetEnv(name), System.Globalization.NumberStyles.Float,
+            System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : defaultValue;
 
     /// <summary>Called by transport layer after first HTTP response to refine infrastructure detection.</summary>
     internal void RefineInfrastructure(string? provider, bool isLocal)

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using Xunit;
@@ -202,7 +203,14 @@ public class RuleTests : TelemetryTest
     [Fact]
     public void Override_header_parses_nine_fields_and_tells_when_capture_is_suppressed()
     {
-        var parsed = OverrideHeader.Parse("1-0-2-0.5-1-0.25-1-1-0")!;
+        // Parsed the same on a host whose culture writes decimals with a comma.
+        var saved = CultureInfo.CurrentCulture;
+        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        (comma.NumberFormat.NumberDecimalSeparator, comma.NumberFormat.NumberGroupSeparator) = (",", ".");
+        CultureInfo.CurrentCulture = comma;
+        OverrideHeader parsed;
+        try { parsed = OverrideHeader.Parse("1-0-2-0.5-1-0.25-1-1-0")!; }
+        finally { CultureInfo.CurrentCulture = saved; }
         Assert.Equal((true, false, 2 * 1024 * 1024, 1024 * 512, true, true, true, false),
             (parsed.CaptureArgs, parsed.CaptureReturn, parsed.ArgLimitBytes, parsed.RetLimitBytes,
              parsed.CaptureChildren, parsed.SamplingEnabled, parsed.EldaZoEnabled, parsed.ParseJson));
