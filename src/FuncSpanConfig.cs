@@ -472,8 +472,8 @@ internal sealed class FuncspanConfigLoader
         else
         {
             // Suffix matching: "app/context/emailDatabase.ts" matches ".../src/app/context/emailDatabase.ts"
-            if (normalizedPath.EndsWith(pattern, StringComparison.OrdinalIgnoreCase)) return true;
-            // Suffix matching has no segment boundary: "Db.ts" also matches "emailDb.ts".
+            if (normalizedPath.EndsWith("/" + pattern, StringComparison.OrdinalIgnoreCase)) return true;
+            // The suffix starts at a segment boundary, so "Db.ts" does not match "emailDb.ts".
             if (normalizedPath.Equals(pattern, StringComparison.OrdinalIgnoreCase)) return true;
         }
 
@@ -506,9 +506,8 @@ internal sealed class FuncspanConfigLoader
         // Wildcard: "MyService.*"
         if (pattern.EndsWith(".*"))
         {
-            // "MyService.*" keeps "MyService", so it also matches "MyServiceImpl.Run" because the
-            // dot is not kept.
-            var prefix = pattern[..^2];
+            // "MyService.*" keeps "MyService." with its dot, so it does not match "MyServiceImpl.Run".
+            var prefix = pattern[..^1];
             return functionName.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
         }
         // Full glob

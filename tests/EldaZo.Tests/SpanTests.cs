@@ -134,10 +134,10 @@ public class SpanTests : TelemetryTest
     }
 
     [Fact]
-    public void Source_file_pragma_and_files_pattern_turn_capture_on()
+    public void Source_file_pragma_and_file_and_class_patterns_turn_capture_on()
     {
         var dir = EnterTempDirectory();
-        File.WriteAllText(".sailfish", """{"files": {"special/*.cs": {"capture_arguments": true}}}""");
+        File.WriteAllText(".sailfish", """{"files": {"special/*.cs": {"capture_arguments": true}}, "functions": {"Shop.*": {"capture_arguments": true}}}""");
         Directory.CreateDirectory("special");
         File.WriteAllText("special/Orders.cs", "class Orders {}");
         File.WriteAllText("Billing.cs", "// sailfish-funcspan: {\"capture_arguments\": true}\nclass Billing {}");
@@ -145,11 +145,16 @@ public class SpanTests : TelemetryTest
         Setup();
         foreach (var file in new[] { "special/Orders.cs", "Billing.cs", "Plain.cs" })
             SailfishSpan.Start(file, Path.Combine(dir, file), 0, Args).Dispose();
+        // "Shop.*" covers the class Shop, not a class whose name only starts with it.
+        SailfishSpan.Start("Shop.Run", "f", 0, Args).Dispose();
+        SailfishSpan.Start("Shopper.Run", "f", 0, Args).Dispose();
 
         var spans = SpansAfterShutdown();
         Assert.Equal("""{"id":5}""", spans["special/Orders.cs"].GetProperty("arguments").GetString());
         Assert.Equal("""{"id":5}""", spans["Billing.cs"].GetProperty("arguments").GetString());
         Assert.Equal("{}", spans["Plain.cs"].GetProperty("arguments").GetString());
+        Assert.Equal("""{"id":5}""", spans["Shop.Run"].GetProperty("arguments").GetString());
+        Assert.Equal("{}", spans["Shopper.Run"].GetProperty("arguments").GetString());
     }
 
     [Fact]
