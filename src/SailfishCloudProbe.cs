@@ -74,7 +74,8 @@ internal static class SailfishCloudProbe
                             "  $gitOrg: String,\n" +
                             "  $gitRepo: String,\n" +
                             "  $gitProvider: String,\n" +
-                            "  $serviceDisplayName: String\n" +
+                            "  $serviceDisplayName: String,\n" +
+                            "  $infrastructureType: String\n" +
                             ") {\n" +
                             "  updateServiceDetails(\n" +
                             "    apiKey: $apiKey,\n" +
@@ -87,7 +88,8 @@ internal static class SailfishCloudProbe
                             "    gitOrg: $gitOrg,\n" +
                             "    gitRepo: $gitRepo,\n" +
                             "    gitProvider: $gitProvider,\n" +
-                            "    serviceDisplayName: $serviceDisplayName\n" +
+                            "    serviceDisplayName: $serviceDisplayName,\n" +
+                            "    infrastructureType: $infrastructureType\n" +
                             "  )\n" +
                             "}",
                             vars);
