@@ -80,13 +80,14 @@ public class MiddlewareTests : TelemetryTest
             });
         });
         var target = downstream.Urls.First();
+        var skippedHost = target.Replace("127.0.0.1", "localhost");
         async Task<string> Call(string url) =>
             await (await client.SendAsync(Traced("/call?url=" + Uri.EscapeDataString(url)))).Content.ReadAsStringAsync();
 
         Assert.Matches($"^200 X-Sf3-Rid=[0-9a-f-]{{36}};X-Sf4-Prid=rid-9;X-Sf3-FunctionSpanCaptureOverride={Override}$", await Call(target + "/echo"));
-        Assert.Equal("200 X-Sf3-Rid=;X-Sf4-Prid=;X-Sf3-FunctionSpanCaptureOverride=", await Call(target.Replace("127.0.0.1", "localhost") + "/echo"));
+        Assert.Equal("200 X-Sf3-Rid=;X-Sf4-Prid=;X-Sf3-FunctionSpanCaptureOverride=", await Call(skippedHost + "/echo"));
         Assert.Equal("200 clean", await Call(target + "/guarded"));
-        Assert.Equal("403 ", await Call(target.Replace("127.0.0.1", "localhost") + "/forbidden"));
+        Assert.Equal("403 ", await Call(skippedHost + "/forbidden"));
         await client.SendAsync(Traced("/both?url=" + Uri.EscapeDataString(target + "/echo")));
         // An event stream is handed on as it comes, not read to its end for capture.
         using (var events = new HttpClient(new SailfishDelegatingHandler()))
@@ -102,7 +103,7 @@ public class MiddlewareTests : TelemetryTest
         Assert.StartsWith("X-Sf3-Rid=", echo.GetProperty("responseBody").GetString());
         Assert.Equal([403, 200], To(target + "/guarded").Select(d => d.GetProperty("responseCode").GetInt32()));
         // No tracing headers went to the skipped host, so its 403 is not sent again.
-        Assert.Single(To(target.Replace("127.0.0.1", "localhost") + "/forbidden"));
+        Assert.Single(To(skippedHost + "/forbidden"));
         // Calls made side by side under one request's context are each recorded.
         Assert.Single(To(target + "/echo?n=1"));
         Assert.Single(To(target + "/echo?n=2"));
