@@ -102,7 +102,7 @@ public sealed class SailfishContext
 	{
 		// Null becomes "nonsession-applogs", the same fallback GetSessionId reports when no
 		// context exists, so both paths tag records alike.
-		SessionId = sessionId ?? "nonsession-applogs";
+		SessionId = sessionId ?? SailfishConfig.NonSessionApplogs;
 	}
 
 	/// <summary>
@@ -139,7 +139,7 @@ public sealed class SailfishContext
 	/// <returns>Session ID if context exists, otherwise "nonsession-applogs".</returns>
 	public static string GetSessionId()
 	{
-		return _current.Value?.SessionId ?? "nonsession-applogs";
+		return _current.Value?.SessionId ?? SailfishConfig.NonSessionApplogs;
 	}
 
 	/// <summary>

@@ -54,7 +54,7 @@ public sealed class SailfishDelegatingHandler : DelegatingHandler
 		}
 
 		// Check for outbound telemetry flag - set by Sailfish's own telemetry HTTP requests
-		if (request.Headers.Contains("X-Sf3-TelemetryOutbound"))
+		if (request.Headers.Contains(SailfishConfig.TelemetryOutboundHeader))
 		{
 			// This is Sailfish's own telemetry request - don't capture it
 			return await base.SendAsync(request, cancellationToken);
@@ -74,18 +74,18 @@ public sealed class SailfishDelegatingHandler : DelegatingHandler
 			{
 				// TryAddWithoutValidation leaves an existing value in place and adds another value
 				// alongside it, so a header the caller already set is not replaced.
-				request.Headers.TryAddWithoutValidation("X-Sf3-Rid", requestId);
+				request.Headers.TryAddWithoutValidation(SailfishConfig.TracingHeader, requestId);
 
 				var parentRequestId = SailfishContext.GetRequestId();
 				if (parentRequestId != null)
 				{
-					request.Headers.TryAddWithoutValidation("X-Sf4-Prid", parentRequestId);
+					request.Headers.TryAddWithoutValidation(SailfishConfig.ParentSessionHeader, parentRequestId);
 				}
 
 				var headerValue = context?.OverrideHeader;
 				if (headerValue != null)
 				{
-					request.Headers.TryAddWithoutValidation("X-Sf3-FunctionSpanCaptureOverride", headerValue);
+					request.Headers.TryAddWithoutValidation(SailfishConfig.FuncSpanOverrideHeader, headerValue);
 				}
 			}
 
@@ -221,9 +221,9 @@ public sealed class SailfishDelegatingHandler : DelegatingHandler
 			{
 				// The retry reuses the same request message with only the three tracing headers
 				// taken off.
-				request.Headers.Remove("X-Sf3-Rid");
-				request.Headers.Remove("X-Sf4-Prid");
-				request.Headers.Remove("X-Sf3-FunctionSpanCaptureOverride");
+				request.Headers.Remove(SailfishConfig.TracingHeader);
+				request.Headers.Remove(SailfishConfig.ParentSessionHeader);
+				request.Headers.Remove(SailfishConfig.FuncSpanOverrideHeader);
 
 				var retrySw = Stopwatch.StartNew();
 				try

@@ -96,7 +96,7 @@ public static class SailfishExceptionHandler
                 ["traceJson"] = traceJson,
                 ["traceHash"] = traceHash,
                 ["reentrancyGuardPreactive"] = false,
-                ["library"] = "C#",
+                ["library"] = SailfishConfig.Library,
                 ["version"] = SailfishConfig.Version,
                 ["isFromLocalService"] = true,
                 ["parentSpanId"] = SailfishContext.GetParentSpanId()

@@ -120,7 +120,7 @@ internal sealed class SailfishLogger : ILogger
             ["sessionId"] = SailfishContext.GetSessionId(),
             ["contents"]  = contents,
             ["reentrancyGuardPreactive"] = false,
-            ["library"]   = "C#",
+            ["library"]   = SailfishConfig.Library,
             ["version"]   = SailfishConfig.Version,
             ["parentSpanId"] = SailfishContext.GetParentSpanId(),
             ["sourceFile"]   = sourceFile,

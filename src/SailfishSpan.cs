@@ -105,7 +105,7 @@ public sealed class SailfishSpan : IDisposable
         {
             ["sessionId"] = _context.SessionId,
             ["parentSpanId"] = _previousParentSpanId,
-            ["library"] = "C#",
+            ["library"] = SailfishConfig.Library,
             ["version"] = SailfishConfig.Version,
             ["spanId"] = _spanId,
             ["filePath"] = _filePath,

@@ -281,7 +281,7 @@ public sealed class SailfishTransmitter : IDisposable
             request.Content = content;
             // Marks this request as the library's own traffic, so request interception can
             // recognise and skip it.
-            request.Headers.TryAddWithoutValidation("X-Sf3-TelemetryOutbound", "True");
+            request.Headers.TryAddWithoutValidation(SailfishConfig.TelemetryOutboundHeader, "True");
 
             // ResponseHeadersRead returns once headers arrive; the body is never read, and
             // disposing the response frees the connection.
