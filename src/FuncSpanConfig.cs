@@ -424,8 +424,8 @@ internal sealed class FuncspanConfigLoader
                         {
                             JsonValueKind.True  => true,
                             JsonValueKind.False => false,
-                            JsonValueKind.Number => (object?)prop.Value.GetDouble(),
-                            JsonValueKind.String => (object?)prop.Value.GetString(),
+                            JsonValueKind.Number => prop.Value.GetDouble(),
+                            JsonValueKind.String => prop.Value.GetString(),
                             _ => null
                         };
                     }

@@ -89,7 +89,7 @@ public sealed class OverrideHeader
             samplingEnabled:  samplingEnabled,
             eldaZoEnabled: eldaZoEnabled,
             parseJson:        parseJson,
-            rawValue:         headerValue!);
+            rawValue:         headerValue);
     }
 
     /// <summary>

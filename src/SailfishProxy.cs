@@ -40,12 +40,12 @@ public class SailfishProxy<TInterface> : DispatchProxy where TInterface : class
     protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
     {
         // Guard: null method (base DispatchProxy internals)
-        if (targetMethod == null) return null!;
+        if (targetMethod == null) return null;
 
         // Check for [SailfishIgnore]
         // DoNotWrapExceptions lets the target's own exception reach the caller, as on the traced path.
         if (targetMethod.IsDefined(typeof(SailfishIgnoreAttribute), inherit: true))
-            return targetMethod.Invoke(_target, BindingFlags.DoNotWrapExceptions, null, args, null)!;
+            return targetMethod.Invoke(_target, BindingFlags.DoNotWrapExceptions, null, args, null);
 
         // With no declaring type this yields ".Name" because concatenating null gives an empty
         // string.
@@ -71,7 +71,7 @@ public class SailfishProxy<TInterface> : DispatchProxy where TInterface : class
         if (span.IsNoop)
         {
             span.Dispose();
-            return targetMethod.Invoke(_target, BindingFlags.DoNotWrapExceptions, null, args, null)!;
+            return targetMethod.Invoke(_target, BindingFlags.DoNotWrapExceptions, null, args, null);
         }
 
         // Capture locals if configured
@@ -151,7 +151,7 @@ public class SailfishProxy<TInterface> : DispatchProxy where TInterface : class
         // Synchronous method
         span.SetReturnValue(result);
         span.End();
-        return result!;
+        return result;
     }
 
     // ------------------------------------------------------------------ //
