@@ -60,7 +60,7 @@ public sealed class FuncspanConfig
         SampleRate            = config.FuncSpanSampleRate,
         AutocaptureAllChildren = config.FuncSpanAutoCaptureChildren,
         EnableSampling        = config.FuncSpanEnableSampling,
-        CaptureEldaZo      = true,  // env-based path always captures
+        CaptureEldaZo         = true,  // env-based path always captures
         ParseJsonStrings      = config.FuncSpanParseJsonStrings,
     };
 }
@@ -558,7 +558,7 @@ internal sealed class FuncspanConfigLoader
             _sampleRate             = envConfig.FuncSpanSampleRate;
             _autocaptureAllChildren = envConfig.FuncSpanAutoCaptureChildren;
             _enableSampling         = envConfig.FuncSpanEnableSampling;
-            _captureEldaZo       = true;
+            _captureEldaZo          = true;
             _parseJsonStrings       = envConfig.FuncSpanParseJsonStrings;
         }
 
@@ -591,7 +591,7 @@ internal sealed class FuncspanConfigLoader
             SampleRate              = _sampleRate,
             AutocaptureAllChildren  = _autocaptureAllChildren,
             EnableSampling          = _enableSampling,
-            CaptureEldaZo        = _captureEldaZo,
+            CaptureEldaZo           = _captureEldaZo,
             ParseJsonStrings        = _parseJsonStrings,
         };
 

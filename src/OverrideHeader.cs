@@ -26,7 +26,7 @@ public sealed class OverrideHeader
     public bool   CaptureChildren  { get; }
     public double SampleRate       { get; }
     public bool   SamplingEnabled  { get; }
-    public bool   EldaZoEnabled { get; }
+    public bool   EldaZoEnabled    { get; }
     public bool   ParseJson        { get; }
 
     /// <summary>The original raw header string.</summary>
@@ -44,7 +44,7 @@ public sealed class OverrideHeader
         CaptureChildren  = captureChildren;
         SampleRate       = sampleRate;
         SamplingEnabled  = samplingEnabled;
-        EldaZoEnabled = eldaZoEnabled;
+        EldaZoEnabled    = eldaZoEnabled;
         ParseJson        = parseJson;
         RawValue         = rawValue;
     }
@@ -76,7 +76,7 @@ public sealed class OverrideHeader
         // IsCaptureSuppressed.
         var sampleRate       = ParseDouble(parts[5], 1.0);
         var samplingEnabled  = parts[6] == "1";
-        var eldaZoEnabled = parts[7] == "1";
+        var eldaZoEnabled    = parts[7] == "1";
         var parseJson        = parts[8] == "1";
 
         return new OverrideHeader(
@@ -87,7 +87,7 @@ public sealed class OverrideHeader
             captureChildren:  captureChildren,
             sampleRate:       sampleRate,
             samplingEnabled:  samplingEnabled,
-            eldaZoEnabled: eldaZoEnabled,
+            eldaZoEnabled:    eldaZoEnabled,
             parseJson:        parseJson,
             rawValue:         headerValue);
     }
