@@ -74,7 +74,7 @@ internal sealed class SailfishHarmonyInstrumenter
         if (inst == null) return;
         inst._active = false;
         AppDomain.CurrentDomain.AssemblyLoad -= OnAssemblyLoad;
-        inst._harmony.UnpatchAll("com.belbenor.eldazo.autoinstrument");
+        inst._harmony.UnpatchAll(inst._harmony.Id);
         lock (inst._patchedMethods) inst._patchedMethods.Clear();
         _instance = null;
     }
