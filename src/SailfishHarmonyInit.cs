@@ -53,15 +53,15 @@ internal sealed class SailfishHarmonyInstrumenter
         if (_instance != null) return;
 
         _instance = new SailfishHarmonyInstrumenter(config);
-        _instance.PatchLoadedAssemblies();
+        var firstPass = _instance.PatchLoadedAssemblies([]);
         // _active is set only after the first pass, so the AssemblyLoad handler does nothing
         // during that patching.
         _instance._active = true;
 
         AppDomain.CurrentDomain.AssemblyLoad += OnAssemblyLoad;
         // Reading types in the first pass can load assemblies that were not in its snapshot; this
-        // pass patches those, and the set passes over what is already patched.
-        _instance.PatchLoadedAssemblies();
+        // pass patches only those.
+        _instance.PatchLoadedAssemblies(firstPass);
 
         if (config.Debug)
             Console.Error.WriteLine($"[eldazo] Harmony auto-instrumentation activated. Patched {_instance._patchedMethods.Count} methods.");
@@ -86,12 +86,15 @@ internal sealed class SailfishHarmonyInstrumenter
         try { inst.PatchAssembly(args.LoadedAssembly); } catch { }
     }
 
-    private void PatchLoadedAssemblies()
+    /// <summary>Patches the loaded assemblies not in <paramref name="done"/> and returns all that were loaded.</summary>
+    private Assembly[] PatchLoadedAssemblies(Assembly[] done)
     {
-        foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
+        var loaded = AppDomain.CurrentDomain.GetAssemblies();
+        foreach (var asm in loaded.Except(done))
         {
             try { PatchAssembly(asm); } catch { }
         }
+        return loaded;
     }
 
     private void PatchAssembly(Assembly assembly)
